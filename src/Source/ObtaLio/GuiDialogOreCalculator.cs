@@ -119,9 +119,9 @@ namespace ObtaLio
                 .WithAlignment(EnumDialogArea.CenterMiddle)
                 .WithFixedSize(dialogWidth, dialogHeight);
 
-            GuiComposer composer = GuiComposerHelpers.AddDialogTitleBar(capi.Gui.CreateCompo("orecalculator", dialogBounds)
+            GuiComposer composer = capi.Gui.CreateCompo("orecalculator", dialogBounds)
                 .AddDialogBG(ElementBounds.Fill)
-                , Lang.Get("obtalio:dialog-title"), OnTitleBarClose);
+                .AddDialogTitleBar(Lang.Get("obtalio:dialog-title"), OnTitleBarClose);
 
             double sidebarX = 10;
             double sidebarWidth = 200;
@@ -138,8 +138,7 @@ namespace ObtaLio
                 ElementBounds buttonBounds = ElementBounds.Fixed(sidebarX, currentY, sidebarWidth, buttonHeight);
                 EnumButtonStyle buttonStyle = isSelected ? EnumButtonStyle.MainMenu : EnumButtonStyle.Normal;
 
-                GuiComposerHelpers.AddButton(composer
-                    , alloyName, () => OnAlloySelected(alloyCode), buttonBounds, buttonStyle, "btn_" + alloyCode);
+                composer.AddButton(alloyName, () => OnAlloySelected(alloyCode), buttonBounds, buttonStyle, "btn_" + alloyCode);
 
                 currentY += buttonHeight + buttonSpacing;
             }
@@ -167,28 +166,24 @@ namespace ObtaLio
                     int textureY = (int)contentY;
 
                     var textureBounds = ElementBounds.Fixed(textureX, textureY, textureSize, textureSize);
-                    GuiElementHelpers.AddImage(composer, textureBounds, assetLocation);
+                    composer.AddImage(textureBounds, assetLocation);
                 }
             }
 
             // Adjust header width to leave room for the texture on the right
             var alloyHeaderBounds = ElementBounds.Fixed(contentX, contentY + 5, contentWidth - 120, 30);
-            GuiComposerHelpers.AddStaticText(composer
-                , AlloyName(currentAlloyCode), CairoFont.WhiteMediumText(), alloyHeaderBounds);
+            composer.AddStaticText(AlloyName(currentAlloyCode), CairoFont.WhiteMediumText(), alloyHeaderBounds);
 
             double ingotY = contentY + 110;
             var ingotLabelBounds = ElementBounds.Fixed(contentX, ingotY, 150, 25);
-            GuiComposerHelpers.AddStaticText(composer
-                , Lang.Get("obtalio:target-ingots"), CairoFont.WhiteSmallText(), ingotLabelBounds);
+            composer.AddStaticText(Lang.Get("obtalio:target-ingots"), CairoFont.WhiteSmallText(), ingotLabelBounds);
 
             var ingotInputBounds = ElementBounds.Fixed(contentX + 160, ingotY, 80, 30);
-            GuiComposerHelpers.AddNumberInput(composer
-                , ingotInputBounds, OnIngotChanged, CairoFont.WhiteSmallText(), "ingotInput");
+            composer.AddNumberInput(ingotInputBounds, OnIngotChanged, CairoFont.WhiteSmallText(), "ingotInput");
 
             double metalsY = ingotY + 50;
             var metalsHeaderBounds = ElementBounds.Fixed(contentX, metalsY - 20, contentWidth, 20);
-            GuiComposerHelpers.AddStaticText(composer
-                , Lang.Get("obtalio:metal-percentages"), CairoFont.WhiteSmallText(), metalsHeaderBounds);
+            composer.AddStaticText(Lang.Get("obtalio:metal-percentages"), CairoFont.WhiteSmallText(), metalsHeaderBounds);
 
             double currentMetalY = metalsY;
             double metalRowHeight = 45;
@@ -200,43 +195,35 @@ namespace ObtaLio
 
                 var metalNameBounds = ElementBounds.Fixed(contentX, currentMetalY + 5, 100, 25);
                 string metalName = MetalName(metalCode);
-                GuiComposerHelpers.AddStaticText(composer
-                    , metalName, CairoFont.WhiteSmallText(), metalNameBounds);
+                composer.AddStaticText(metalName, CairoFont.WhiteSmallText(), metalNameBounds);
 
                 var capturedMetal = metalCode;
                 var sliderBounds = ElementBounds.Fixed(contentX + 110, currentMetalY + 5, 250, 25);
-                GuiComposerHelpers.AddSlider(composer
-                    , (int v) => { OnSliderChanged(capturedMetal, v); return true; }, sliderBounds, "slider_" + metalCode);
+                composer.AddSlider((int v) => { OnSliderChanged(capturedMetal, v); return true; }, sliderBounds, "slider_" + metalCode);
 
                 var percentageLabelBounds = ElementBounds.Fixed(contentX + 370, currentMetalY + 5, 120, 25);
                 var pctMin = (int)(percentageRange[0] * 100);
                 var pctMax = (int)(percentageRange[1] * 100);
                 string defaultLabel = $"({pctMin}-{pctMax}%)";
-                GuiComposerHelpers.AddStaticText(composer
-                    , defaultLabel, CairoFont.WhiteSmallText(), percentageLabelBounds, "pct_" + metalCode);
+                composer.AddStaticText(defaultLabel, CairoFont.WhiteSmallText(), percentageLabelBounds, "pct_" + metalCode);
 
                 currentMetalY += metalRowHeight;
             }
 
             double resultsY = currentMetalY + 20;
             ElementBounds resultsInsetBounds = ElementBounds.Fixed(contentX, resultsY, contentWidth, 70);
-            composer
-                .AddInset(resultsInsetBounds, 2);
+            composer.AddInset(resultsInsetBounds, 2);
 
             var resultsHeaderBounds = ElementBounds.Fixed(contentX + 10, resultsY + 10, 200, 20);
-            GuiComposerHelpers.AddStaticText(composer
-                , Lang.Get("obtalio:required-nuggets"), CairoFont.WhiteSmallText(),
-                    resultsHeaderBounds);
+            composer.AddStaticText(Lang.Get("obtalio:required-nuggets"), CairoFont.WhiteSmallText(), resultsHeaderBounds);
 
             var resultsTextBounds = ElementBounds.Fixed(contentX + 10, resultsY + 35, contentWidth - 20, 30);
-            GuiComposerHelpers.AddRichtext(composer
-                , "", CairoFont.WhiteSmallText(), resultsTextBounds, "resultText");
+            composer.AddRichtext("", CairoFont.WhiteSmallText(), resultsTextBounds, "resultText");
 
             // Crucible slot panel — shows what fits cleanly into the 4 crucible slots.
             double crucibleHeaderY = resultsY + 90;
             var crucibleHeaderBounds = ElementBounds.Fixed(contentX, crucibleHeaderY, 200, 20);
-            GuiComposerHelpers.AddStaticText(composer
-                , Lang.Get("obtalio:crucible-slots-header"), CairoFont.WhiteSmallText(), crucibleHeaderBounds);
+            composer.AddStaticText(Lang.Get("obtalio:crucible-slots-header"), CairoFont.WhiteSmallText(), crucibleHeaderBounds);
 
             double slotSize = 70;
             double slotSpacing = 10;
@@ -246,29 +233,23 @@ namespace ObtaLio
             {
                 double slotX = contentX + s * (slotSize + slotSpacing);
                 var slotInset = ElementBounds.Fixed(slotX, slotsY, slotSize, slotSize);
-                composer
-                    .AddInset(slotInset, 2);
+                composer.AddInset(slotInset, 2);
 
                 var slotMetalBounds = ElementBounds.Fixed(slotX, slotsY + 10, slotSize, 20);
-                GuiElementDynamicTextHelper.AddDynamicText(composer
-                    , "", CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), slotMetalBounds, "slot_metal_" + s);
+                composer.AddDynamicText("", CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), slotMetalBounds, "slot_metal_" + s);
 
                 var slotCountBounds = ElementBounds.Fixed(slotX, slotsY + 38, slotSize, 20);
-                GuiElementDynamicTextHelper.AddDynamicText(composer
-                    , "", CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), slotCountBounds, "slot_count_" + s);
+                composer.AddDynamicText("", CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), slotCountBounds, "slot_count_" + s);
             }
 
             double crucibleWarningY = slotsY + slotSize + 10;
             var crucibleWarningBounds = ElementBounds.Fixed(contentX, crucibleWarningY, contentWidth, 30);
-            GuiComposerHelpers.AddRichtext(composer
-                , "", CairoFont.WhiteSmallText(), crucibleWarningBounds, "crucibleWarning");
+            composer.AddRichtext("", CairoFont.WhiteSmallText(), crucibleWarningBounds, "crucibleWarning");
 
             var closeButtonBounds = ElementBounds.Fixed(dialogWidth - 120, dialogHeight - 40, 100, 30);
-            GuiComposerHelpers.AddButton(composer
-                , Lang.Get("obtalio:close"), OnCloseClick, closeButtonBounds, EnumButtonStyle.Normal);
+            composer.AddButton(Lang.Get("obtalio:close"), OnCloseClick, closeButtonBounds, EnumButtonStyle.Normal);
 
-            SingleComposer = composer
-                .Compose();
+            SingleComposer = composer.Compose();
 
             InitializeValues();
         }
