@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -58,12 +57,12 @@ namespace ObtaLio
             };
         }
 
-        private string AlloyName(string code) => Lang.Get($"obtalio:alloy-" + code.ToLowerInvariant());
+        private string AlloyName(string code) => Lang.Get("obtalio:alloy-" + code.ToLowerInvariant());
 
         /// <summary>
         /// Use Vintage Story's built-in material name translations.
         /// </summary>
-        private string MetalName(string code) => Lang.Get($"game:material-" + code);
+        private string MetalName(string code) => Lang.Get("game:material-" + code);
 
         private string GetAlloyIngotTexture(string alloyCode)
         {
@@ -197,9 +196,8 @@ namespace ObtaLio
                 string metalName = MetalName(metalCode);
                 composer.AddStaticText(metalName, CairoFont.WhiteSmallText(), metalNameBounds);
 
-                var capturedMetal = metalCode;
                 var sliderBounds = ElementBounds.Fixed(contentX + 110, currentMetalY + 5, 250, 25);
-                composer.AddSlider((int v) => { OnSliderChanged(capturedMetal, v); return true; }, sliderBounds, "slider_" + metalCode);
+                composer.AddSlider((int v) => { OnSliderChanged(metalCode, v); return true; }, sliderBounds, "slider_" + metalCode);
 
                 var percentageLabelBounds = ElementBounds.Fixed(contentX + 370, currentMetalY + 5, 120, 25);
                 var pctMin = (int)(percentageRange[0] * 100);
