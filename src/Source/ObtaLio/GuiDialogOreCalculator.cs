@@ -10,7 +10,7 @@ namespace ObtaLio
     public class GuiDialogOreCalculator : GuiDialog
     {
         private static readonly int UNITS_PER_INGOT = 100;
-        private static readonly int UNITS_PER_CHUNK = 5;
+        private static readonly int UNITS_PER_NUGGET = 5;
         private static readonly int NUGGETS_PER_SLOT = 128;      // max nugget units per crucible slot
         private static readonly int CRUCIBLE_SLOTS = 4;          // crucible always has exactly 4 slots
         private Dictionary<string, AlloyData> alloys;
@@ -475,10 +475,10 @@ namespace ObtaLio
 
             int totalUnits = currentIngots * UNITS_PER_INGOT;
             // 20 nuggets per ingot.
-            int targetUnits = currentIngots * 20;
+            int targetNuggets = currentIngots * 20;
 
             var result = new Dictionary<string, int>();
-            int sumUnits = 0;
+            int sumNuggets = 0;
             foreach (var metalKvp in alloyData.Recipe)
             {
                 var metalCode = metalKvp.Key;
@@ -500,15 +500,15 @@ namespace ObtaLio
 
                 // Round up to whole nuggets.
                 int unitsRaw = (int)Math.Round(percentage / 100.0 * totalUnits);
-                int nuggets = (int)Math.Ceiling(unitsRaw / (double)UNITS_PER_CHUNK);
+                int nuggets = (int)Math.Ceiling(unitsRaw / (double)UNITS_PER_NUGGET);
                 result[metalCode] = nuggets;
-                sumUnits += nuggets;
+                sumNuggets += nuggets;
             }
 
-            // Rebalance so the total equals exactly targetUnits (no extra metal gets poured in).
-            if (sumUnits != targetUnits)
+            // Rebalance so the total equals exactly targetNuggets (no extra metal gets poured in).
+            if (sumNuggets != targetNuggets)
             {
-                int diff = targetUnits - sumUnits;
+                int diff = targetNuggets - sumNuggets;
                 var sortedByValue = result.OrderByDescending(x => x.Value).ToList();
                 int rounds = 0;
                 while (diff != 0 && rounds < 100)
@@ -628,9 +628,9 @@ namespace ObtaLio
 
             var alloyData = alloys[currentAlloyCode];
             int totalUnits = ingotCount * UNITS_PER_INGOT;
-            int targetUnits = ingotCount * 20;
+            int targetNuggets = ingotCount * 20;
 
-            int sumUnits = 0;
+            int sumNuggets = 0;
             foreach (var metalKvp in alloyData.Recipe)
             {
                 var metalCode = metalKvp.Key;
@@ -644,14 +644,14 @@ namespace ObtaLio
                 percentage = Math.Max(pctMin, Math.Min(pctMax, percentage));
 
                 int unitsRaw = (int)Math.Round(percentage / 100.0 * totalUnits);
-                int nuggets = (int)Math.Ceiling(unitsRaw / (double)UNITS_PER_CHUNK);
+                int nuggets = (int)Math.Ceiling(unitsRaw / (double)UNITS_PER_NUGGET);
                 result[metalCode] = nuggets;
-                sumUnits += nuggets;
+                sumNuggets += nuggets;
             }
 
-            if (sumUnits != targetUnits)
+            if (sumNuggets != targetNuggets)
             {
-                int diff = targetUnits - sumUnits;
+                int diff = targetNuggets - sumNuggets;
                 var sortedByValue = result.OrderByDescending(x => x.Value).ToList();
                 int rounds = 0;
                 while (diff != 0 && rounds < 100)
