@@ -155,9 +155,9 @@ namespace ObtaLio
             {
                 var assetLocation = new AssetLocation("obtalio", textureCode + ".png");
                 // First check if asset exists (relative path mode)
-                var assetExists = assetLocation.Clone().WithPathPrefixOnce("textures/");
+                var textureAssetLocation = assetLocation.Clone().WithPathPrefixOnce("textures/");
 
-                if (capi.Assets.TryGet(assetExists, loadAsset: true) != null)
+                if (capi.Assets.TryGet(textureAssetLocation, loadAsset: true) != null)
                 {
                     int textureSize = 100;
                     int padding = 10;
