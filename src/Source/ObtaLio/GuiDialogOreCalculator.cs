@@ -142,7 +142,7 @@ namespace ObtaLio
                 currentY += buttonHeight + buttonSpacing;
             }
 
-            // Right content moved 20px further right to avoid overlapping sidebar buttons
+            // Right content starts 20px right of the sidebar so it does not overlap its buttons
             double contentX = sidebarX + sidebarWidth + 20;
             double contentWidth = dialogWidth - contentX - 20;
             double contentY = 50;
